@@ -95,3 +95,21 @@ public class SessionTests
         }
     }
 }
+
+[Collection("relay")]
+public class AudioTests
+{
+    [Fact]
+    public void ComputerSoundRequestComesBackAsItsChannelState()
+    {
+        using (Peer technician = new Peer(), customer = new Peer())
+        {
+            Peer.Pair(technician, customer);
+            technician.Engine.SetComputerAudio(true).Wait();
+            var state = technician.Wait("audio");
+            Assert.Equal("computer", Json.S(state, "channel"));
+            Assert.False(Json.B(state, "on"));
+            Assert.NotEqual("", Json.S(state, "error"));
+        }
+    }
+}

@@ -76,6 +76,7 @@ namespace BelbeRa
             else if (kind == "chat") { if (open) control.AddChat(text, Json.B(m, "mine")); else log.AppendText((Json.B(m, "mine") ? "Siz: " : "Teknisyen: ") + text + Environment.NewLine); }
             else if (kind == "frame" && open) control.SetFrame(Convert.FromBase64String(Json.S(m, "jpeg")), Json.N(m, "seq"), (int)Json.N(m, "epoch"));
             else if (kind == "displays" && open) control.SetDisplays(((object[])m["names"]).Select(name => name.ToString()).ToList());
+            else if (kind == "audio" && open) { control.SetAudioState(Json.S(m, "channel"), Json.B(m, "on")); if (Json.S(m, "error") != "") control.TransferStatus("Ses açılamadı: " + Json.S(m, "error")); }
             else if (kind == "recording") status.Text = Json.B(m, "on") ? "Bu oturum şu anda kaydediliyor." : "Ekran kaydı durdu.";
         }
 

@@ -6,6 +6,5 @@ namespace BelbeRa
 {
     public sealed class PhoneForm : Form { public PhoneForm(SupportEngine engine) { } public void ConnectPhone() { } public void ConnectFastPhone() { } }
     public sealed class TunnelBridge : IDisposable { public void Dispose() { } }
-    public sealed class SessionAudio : IDisposable { public void Dispose() { } }
     public static class UsbTools { public static int RunLease(string bus, string lease) { return 1; } public static void ValidateBus(string bus) { } }
 }

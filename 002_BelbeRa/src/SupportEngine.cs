@@ -260,6 +260,15 @@ namespace BelbeRa
             {
                 if (kind == "frame") { Notify("frame", "jpeg", Json.S(m, "jpeg"), "seq", Json.N(m, "seq"), "epoch", Json.N(m, "epoch")); await s.Send(Json.Map("kind", "frame-ack", "seq", Json.N(m, "seq"))).ConfigureAwait(false); }
                 else if (kind == "displays") Notify("displays", "names", m["names"]);
+                else if (kind == "audio-state")
+                {
+                    string channel = Json.S(m, "channel"), error = Json.S(m, "error");
+                    bool on = Json.B(m, "on");
+                    // Voice goes both ways: once the customer's microphone runs, this side opens its own.
+                    if (channel == "voice" && on && (error = Listen(s, channel, true)) != "") { on = false; await s.Send(Json.Map("kind", "audio", "channel", channel, "on", false)).ConfigureAwait(false); }
+                    Notify("audio", "channel", channel, "on", on, "error", error);
+                }
+                else if (kind == "audio-data") (s.Audio ?? (s.Audio = new SessionAudio(s))).Play(m);
                 else if (kind == "record-answer") { if (s.RecordPermission != null) s.RecordPermission.TrySetResult(Json.B(m, "allowed")); }
                 return;
             }
@@ -283,6 +292,17 @@ namespace BelbeRa
                 else if (action == "swap") Swap(s);
             }
             else if (kind == "record-request") Consent(s, "Teknisyen ekranınızı video olarak kaydetmek istiyor. İzin veriyor musunuz?", allowed => s.Send(Json.Map("kind", "record-answer", "allowed", allowed)));
+            else if (kind == "audio-data") (s.Audio ?? (s.Audio = new SessionAudio(s))).Play(m);
+            else if (kind == "audio")
+            {
+                string channel = Json.S(m, "channel");
+                if (!Json.B(m, "on")) Listen(s, channel, false);
+                else Consent(s, channel == "voice" ? "Teknisyen sizinle sesli görüşmek istiyor. İzin veriyor musunuz?" : "Teknisyen bilgisayarınızın sesini dinlemek istiyor. İzin veriyor musunuz?", allowed =>
+                {
+                    string error = allowed ? Listen(s, channel, true) : "Karşı taraf izin vermedi.";
+                    return s.Send(Json.Map("kind", "audio-state", "channel", channel, "on", error == "", "error", error));
+                });
+            }
             else if (kind == "record-status") Notify("recording", "on", Json.B(m, "on"));
         }
 
@@ -359,8 +379,27 @@ namespace BelbeRa
         public Task SetUsbPriority(bool on) { return Send("kind", "usb-priority", "on", on); }
         public Task SendInput(Dictionary<string, object> input) { input["kind"] = "input"; return Current().Send(input); }
         public Task RecordingStatus(bool on) { return Send("kind", "record-status", "on", on); }
-        public Task SetComputerAudio(bool on) { return Task.FromResult(0); }
-        public Task SetVoice(bool on) { return Task.FromResult(0); }
+        public Task SetComputerAudio(bool on) { var s = Current(); s.ComputerAudioRequested = on; return s.Send(Json.Map("kind", "audio", "channel", "computer", "on", on)); }
+
+        public Task SetVoice(bool on)
+        {
+            var s = Current();
+            s.VoiceRequested = on;
+            if (!on && s.Audio != null) s.Audio.Capture("voice", false);
+            return s.Send(Json.Map("kind", "audio", "channel", "voice", "on", on));
+        }
+
+        /// <summary>
+        /// Starts or stops a channel on this side; a device that can't be opened comes back as the
+        /// error text.
+        /// </summary>
+        static string Listen(RemoteSession s, string channel, bool on)
+        {
+            try { (s.Audio ?? (s.Audio = new SessionAudio(s))).Capture(channel, on); }
+            catch (Exception ex) { return ex.GetBaseException().Message; }
+            if (channel == "voice") s.VoiceEnabled = on;
+            return "";
+        }
         public Task SendFile(string path) { var f = files; if (f == null || Session == null) throw new InvalidOperationException("Açık oturum yok."); return f.SendFile(path); }
 
         public async Task SendChat(string text)
