@@ -13,11 +13,16 @@ public sealed class Relay : IDisposable
     Process node;
     public Relay() { Wire.Relay = "ws://127.0.0.1:8799"; Start(); }
 
-    public void Start()
+    public static string Stubs()
     {
         string root = AppDomain.CurrentDomain.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root);
-        var info = new ProcessStartInfo("node", Path.Combine(root, "stubs", "relay", "relay.js")) { UseShellExecute = false, RedirectStandardOutput = true };
+        return Path.Combine(root, "stubs");
+    }
+
+    public void Start()
+    {
+        var info = new ProcessStartInfo("node", Path.Combine(Stubs(), "relay", "relay.js")) { UseShellExecute = false, RedirectStandardOutput = true };
         info.EnvironmentVariables["PORT"] = "8799";
         node = Process.Start(info);
         node.StandardOutput.ReadLine();

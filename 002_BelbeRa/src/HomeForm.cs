@@ -44,7 +44,8 @@ namespace BelbeRa
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40 };
             var file = Ui.Button("Dosya gönder"); file.Click += (s, e) => ChooseFile(this);
             var end = Ui.Button("Bağlantıyı kes"); end.ForeColor = Color.Firebrick; end.Click += (s, e) => Ui.Run(() => Engine.Stop(true), ShowError);
-            buttons.Controls.AddRange(new Control[] { file, end });
+            var phone = Ui.Button("Telefon paylaş"); phone.Click += (s, e) => Ui.Run(Engine.OfferPhone, ShowError);
+            buttons.Controls.AddRange(new Control[] { file, phone, end });
             customer.Controls.Add(log); customer.Controls.Add(bottom); customer.Controls.Add(buttons);
             Controls.Add(customer); Controls.Add(home); Controls.Add(status); Controls.Add(menu); MainMenuStrip = menu;
             // What the engine said before this window could take it.
@@ -77,6 +78,8 @@ namespace BelbeRa
             else if (kind == "frame" && open) control.SetFrame(Convert.FromBase64String(Json.S(m, "jpeg")), Json.N(m, "seq"), (int)Json.N(m, "epoch"));
             else if (kind == "displays" && open) control.SetDisplays(((object[])m["names"]).Select(name => name.ToString()).ToList());
             else if (kind == "audio" && open) { control.SetAudioState(Json.S(m, "channel"), Json.B(m, "on")); if (Json.S(m, "error") != "") control.TransferStatus("Ses açılamadı: " + Json.S(m, "error")); }
+            else if (kind == "usb-offer" && open) control.SetUsbOffer(Json.S(m, "name"));
+            else if (kind == "usb-status" && open) control.UsbStatus(text);
             else if (kind == "recording") status.Text = Json.B(m, "on") ? "Bu oturum şu anda kaydediliyor." : "Ekran kaydı durdu.";
         }
 

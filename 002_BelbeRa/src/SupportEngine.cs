@@ -38,6 +38,7 @@ namespace BelbeRa
         Dictionary<string, object> offer;
         TaskCompletionSource<Dictionary<string, object>> answer;
         FileTransfer files;
+        UsbOfferConsent phoneOffer;
         int resuming;
 
         public SupportEngine(DeviceConfig config)
@@ -254,6 +255,7 @@ namespace BelbeRa
         {
             string kind = Json.S(m, "kind");
             if (kind.StartsWith("file-")) { if (s.Files != null) await s.Files.Handle(m).ConfigureAwait(false); return; }
+            if (kind.StartsWith("tunnel-")) { await Bridge(s).Handle(m).ConfigureAwait(false); return; }
             if (kind == "bye") { End(); return; }
             if (kind == "chat") { Notify("chat", "text", Json.S(m, "text"), "mine", false); return; }
             if (s.Role == "technician")
@@ -269,6 +271,10 @@ namespace BelbeRa
                     Notify("audio", "channel", channel, "on", on, "error", error);
                 }
                 else if (kind == "audio-data") (s.Audio ?? (s.Audio = new SessionAudio(s))).Play(m);
+                else if (kind == "usb-offer") { s.OfferedPhoneId = Json.S(m, "consent"); Notify("usb-offer", "name", Json.S(m, "name")); }
+                else if (kind == "usb-ready") Phone(s, () => Attach(s, Json.S(m, "bus"), Json.S(m, "name")));
+                else if (kind == "adb-ready") Phone(s, () => FastAdb(s));
+                else if (kind == "usb-status") { Notify("usb-status", "text", Json.S(m, "text")); if (s.UsbReady != null) s.UsbReady.TrySetException(new IOException(Json.S(m, "text"))); }
                 else if (kind == "record-answer") { if (s.RecordPermission != null) s.RecordPermission.TrySetResult(Json.B(m, "allowed")); }
                 return;
             }
@@ -303,6 +309,15 @@ namespace BelbeRa
                     return s.Send(Json.Map("kind", "audio-state", "channel", channel, "on", error == "", "error", error));
                 });
             }
+            else if (kind == "usb-request") Phone(s, () => Offer(s));
+            else if (kind == "usb-attach") Phone(s, () => Lend(s, Json.S(m, "consent")));
+            else if (kind == "adb-request") Phone(s, async () =>
+            {
+                if (!s.PermanentAuthenticated && !await Task.Run(() => Ask("Teknisyen telefonunuza hızlı ADB ile erişmek istiyor. İzin veriyor musunuz?")).ConfigureAwait(false)) throw new UnauthorizedAccessException("Müşteri hızlı ADB'ye izin vermedi.");
+                await Task.Run(() => UsbTools.Tool(s.ToolsFolder, "adb", "start-server")).ConfigureAwait(false);
+                Bridge(s).Allow("adb");
+                await s.Send(Json.Map("kind", "adb-ready")).ConfigureAwait(false);
+            });
             else if (kind == "record-status") Notify("recording", "on", Json.B(m, "on"));
         }
 
@@ -313,6 +328,84 @@ namespace BelbeRa
         {
             try { await then(s.PermanentAuthenticated || await Task.Run(() => Ask(question)).ConfigureAwait(false)).ConfigureAwait(false); }
             catch (Exception ex) { Notify("status", "text", ex.GetBaseException().Message); }
+        }
+
+        // ---- phone: the customer offers a device, the technician attaches it through the tunnel
+
+        static TunnelBridge Bridge(RemoteSession s) { return s.Bridge ?? (s.Bridge = new TunnelBridge(s)); }
+
+        /// <summary>
+        /// Runs phone work off the receive loop; a failure goes to the technician's phone status.
+        /// </summary>
+        async void Phone(RemoteSession s, Func<Task> work)
+        {
+            try { await work().ConfigureAwait(false); }
+            catch (Exception ex)
+            {
+                string text = ex.GetBaseException().Message;
+                if (s.Role == "technician") { Notify("usb-status", "text", "Telefon bağlanamadı: " + text); if (s.UsbReady != null) s.UsbReady.TrySetException(ex); }
+                else try { await s.Send(Json.Map("kind", "usb-status", "text", "Telefon bağlanamadı: " + text)).ConfigureAwait(false); } catch (Exception) { }
+            }
+        }
+
+        /// <summary>
+        /// The customer picks a phone (none is asked with permanent access and a single phone) and
+        /// publishes a consent bound to this session.
+        /// </summary>
+        async Task Offer(RemoteSession s)
+        {
+            var devices = await Task.Run(() => UsbTools.Devices(s.ToolsFolder)).ConfigureAwait(false);
+            UsbDevice chosen = s.PermanentAuthenticated && devices.Count == 1 ? devices[0] : null;
+            foreach (var device in devices)
+                if (chosen == null && await Task.Run(() => Ask(device + " bu oturumda teknisyenle paylaşılsın mı?")).ConfigureAwait(false)) chosen = device;
+            if (chosen == null) throw new InvalidOperationException("Müşteri telefon paylaşmadı.");
+            var consent = new UsbOfferConsent(chosen.BusId, chosen.Name, DateTime.UtcNow, chosen.InstanceId);
+            consent.Publish(technicianNonce + customerNonce, DateTime.UtcNow);
+            phoneOffer = consent;
+            await s.Send(Json.Map("kind", "usb-offer", "consent", consent.Id, "name", chosen.Name)).ConfigureAwait(false);
+        }
+
+        public Task OfferPhone() { return Offer(Current()); }
+
+        async Task Lend(RemoteSession s, string consent)
+        {
+            var offer = phoneOffer;
+            if (offer == null || !offer.Allows(consent, technicianNonce + customerNonce, DateTime.UtcNow)) throw new UnauthorizedAccessException("Telefon izni bu oturum için geçerli değil veya süresi doldu.");
+            if (s.UsbLease == null) s.UsbLease = await Task.Run(() => UsbTools.Lease(offer.Bus, s.ToolsFolder)).ConfigureAwait(false);
+            s.UsbBusId = offer.Bus;
+            Bridge(s).Allow("usbip");
+            await s.Send(Json.Map("kind", "usb-ready", "bus", offer.Bus, "name", offer.Name)).ConfigureAwait(false);
+        }
+
+        async Task Attach(RemoteSession s, string bus, string name)
+        {
+            int port = Bridge(s).Listen("usbip");
+            await Task.Run(() => UsbTools.Tool(s.ToolsFolder, "usbip", "--tcp-port " + port + " attach -r 127.0.0.1 -b " + bus)).ConfigureAwait(false);
+            s.UsbBusId = bus;
+            Notify("usb-status", "text", "Telefon bağlandı: " + name + " (" + bus + ")");
+            if (s.UsbReady != null) s.UsbReady.TrySetResult(true);
+        }
+
+        async Task FastAdb(RemoteSession s)
+        {
+            int port = Bridge(s).Listen("adb");
+            string output = await Task.Run(() => UsbTools.Tool(s.ToolsFolder, "adb", "-P " + port + " devices -l")).ConfigureAwait(false);
+            Notify("usb-status", "text", "Hızlı ADB hazır: bu bilgisayarda adb -P " + port + " ile kullanın.", "devices", output.Split('\n').Skip(1).Select(line => line.Trim()).Where(line => line != "").ToArray());
+        }
+
+        public async Task ConnectPhone()
+        {
+            var s = Current();
+            if (s.OfferedPhoneId == null) { await s.Send(Json.Map("kind", "usb-request")).ConfigureAwait(false); Notify("usb-status", "text", "Müşteriden telefon paylaşması isteniyor…"); return; }
+            var ready = s.UsbReady = new TaskCompletionSource<bool>();
+            await s.Send(Json.Map("kind", "usb-attach", "consent", s.OfferedPhoneId)).ConfigureAwait(false);
+            await ready.Task.ConfigureAwait(false);
+        }
+
+        public async Task ConnectFastPhone()
+        {
+            await Send("kind", "adb-request").ConfigureAwait(false);
+            Notify("usb-status", "text", "Müşteriden hızlı ADB izni isteniyor…");
         }
 
         /// <summary>

@@ -36,6 +36,8 @@ namespace BelbeRa
             var bytes = Encoding.UTF8.GetBytes(Json.Encode(message));
             await gate.WaitAsync().ConfigureAwait(false);
             try { await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false); }
+            // Mono reports an aborted socket as disposed; senders expect a WebSocketException.
+            catch (ObjectDisposedException ex) { throw new WebSocketException("Sunucu bağlantısı kapalı.", ex); }
             finally { gate.Release(); }
         }
 
@@ -57,7 +59,11 @@ namespace BelbeRa
             }
         }
 
-        public void Dispose() { socket.Abort(); socket.Dispose(); }
+        /// <summary>
+        /// Abort releases the connection; later sends then fail as a WebSocketException, which
+        /// the senders of an old session (FileTransfer) wait through until a new one is bound.
+        /// </summary>
+        public void Dispose() { socket.Abort(); }
     }
 
     /// <summary>
@@ -68,6 +74,7 @@ namespace BelbeRa
     {
         readonly Aes aes = Aes.Create();
         readonly HMACSHA256 mac;
+        bool disposed;
 
         public SessionCipher(string secret, string technicianNonce, string customerNonce)
         {
@@ -78,15 +85,22 @@ namespace BelbeRa
             }
         }
 
+        /// <summary>
+        /// A session that Dispose has closed meanwhile fails as cancelled, as RemoteSession.Send does.
+        /// </summary>
         public string Seal(Dictionary<string, object> message)
         {
             var iv = Crypto.Random(16);
             byte[] plain = Encoding.UTF8.GetBytes(Json.Encode(message)), sealedText;
-            lock (aes) using (var encryptor = aes.CreateEncryptor(aes.Key, iv)) sealedText = encryptor.TransformFinalBlock(plain, 0, plain.Length);
-            var packet = new byte[16 + sealedText.Length + 32];
-            Buffer.BlockCopy(iv, 0, packet, 0, 16); Buffer.BlockCopy(sealedText, 0, packet, 16, sealedText.Length);
-            lock (mac) Buffer.BlockCopy(mac.ComputeHash(packet, 0, packet.Length - 32), 0, packet, packet.Length - 32, 32);
-            return Crypto.B64(packet);
+            lock (aes)
+            {
+                if (disposed) throw new OperationCanceledException();
+                using (var encryptor = aes.CreateEncryptor(aes.Key, iv)) sealedText = encryptor.TransformFinalBlock(plain, 0, plain.Length);
+                var packet = new byte[16 + sealedText.Length + 32];
+                Buffer.BlockCopy(iv, 0, packet, 0, 16); Buffer.BlockCopy(sealedText, 0, packet, 16, sealedText.Length);
+                Buffer.BlockCopy(mac.ComputeHash(packet, 0, packet.Length - 32), 0, packet, packet.Length - 32, 32);
+                return Crypto.B64(packet);
+            }
         }
 
         /// <summary>
@@ -96,17 +110,20 @@ namespace BelbeRa
         {
             var packet = Convert.FromBase64String(Json.S(message, "packet"));
             if (packet.Length < 64) throw new CryptographicException("Paket çok kısa.");
-            byte[] tag;
-            lock (mac) tag = mac.ComputeHash(packet, 0, packet.Length - 32);
-            int difference = 0;
-            for (int index = 0; index < 32; index++) difference |= tag[index] ^ packet[packet.Length - 32 + index];
-            if (difference != 0) throw new CryptographicException("Paket doğrulanamadı.");
-            var iv = new byte[16]; Buffer.BlockCopy(packet, 0, iv, 0, 16);
             byte[] plain;
-            lock (aes) using (var decryptor = aes.CreateDecryptor(aes.Key, iv)) plain = decryptor.TransformFinalBlock(packet, 16, packet.Length - 48);
+            lock (aes)
+            {
+                if (disposed) throw new OperationCanceledException();
+                var tag = mac.ComputeHash(packet, 0, packet.Length - 32);
+                int difference = 0;
+                for (int index = 0; index < 32; index++) difference |= tag[index] ^ packet[packet.Length - 32 + index];
+                if (difference != 0) throw new CryptographicException("Paket doğrulanamadı.");
+                var iv = new byte[16]; Buffer.BlockCopy(packet, 0, iv, 0, 16);
+                using (var decryptor = aes.CreateDecryptor(aes.Key, iv)) plain = decryptor.TransformFinalBlock(packet, 16, packet.Length - 48);
+            }
             return Json.Decode(Encoding.UTF8.GetString(plain));
         }
 
-        public void Dispose() { lock (aes) aes.Dispose(); lock (mac) mac.Dispose(); }
+        public void Dispose() { lock (aes) { disposed = true; aes.Dispose(); mac.Dispose(); } }
     }
 }
