@@ -21,4 +21,13 @@ public class AccessTests
         Assert.False(Json.B(reloaded.Values, "combinedAccess"));
         Assert.Equal("", Json.S(reloaded.Values, "accessKey"));
     }
+
+    [Fact]
+    public void UsagePulseFollowsTheConfig()
+    {
+        var config = new DeviceConfig("test-usage-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        using (var engine = new SupportEngine(config)) Assert.False(engine.Usage.Enabled);
+        config.Values["usageStats"] = true;
+        using (var engine = new SupportEngine(config)) Assert.True(engine.Usage.Enabled);
+    }
 }

@@ -258,6 +258,7 @@ namespace BelbeRa
             if (kind.StartsWith("tunnel-")) { await Bridge(s).Handle(m).ConfigureAwait(false); return; }
             if (kind == "bye") { End(); return; }
             if (kind == "chat") { Notify("chat", "text", Json.S(m, "text"), "mine", false); return; }
+            if (kind == "audio-data") { Audio(s).Play(m); return; }
             if (s.Role == "technician")
             {
                 if (kind == "frame") { Notify("frame", "jpeg", Json.S(m, "jpeg"), "seq", Json.N(m, "seq"), "epoch", Json.N(m, "epoch")); await s.Send(Json.Map("kind", "frame-ack", "seq", Json.N(m, "seq"))).ConfigureAwait(false); }
@@ -270,7 +271,6 @@ namespace BelbeRa
                     if (channel == "voice" && on && (error = Listen(s, channel, true)) != "") { on = false; await s.Send(Json.Map("kind", "audio", "channel", channel, "on", false)).ConfigureAwait(false); }
                     Notify("audio", "channel", channel, "on", on, "error", error);
                 }
-                else if (kind == "audio-data") (s.Audio ?? (s.Audio = new SessionAudio(s))).Play(m);
                 else if (kind == "usb-offer") { s.OfferedPhoneId = Json.S(m, "consent"); Notify("usb-offer", "name", Json.S(m, "name")); }
                 else if (kind == "usb-ready") Phone(s, () => Attach(s, Json.S(m, "bus"), Json.S(m, "name")));
                 else if (kind == "adb-ready") Phone(s, () => FastAdb(s));
@@ -298,7 +298,6 @@ namespace BelbeRa
                 else if (action == "swap") Swap(s);
             }
             else if (kind == "record-request") Consent(s, "Teknisyen ekranınızı video olarak kaydetmek istiyor. İzin veriyor musunuz?", allowed => s.Send(Json.Map("kind", "record-answer", "allowed", allowed)));
-            else if (kind == "audio-data") (s.Audio ?? (s.Audio = new SessionAudio(s))).Play(m);
             else if (kind == "audio")
             {
                 string channel = Json.S(m, "channel");
@@ -332,6 +331,7 @@ namespace BelbeRa
 
         // ---- phone: the customer offers a device, the technician attaches it through the tunnel
 
+        static SessionAudio Audio(RemoteSession s) { return s.Audio ?? (s.Audio = new SessionAudio(s)); }
         static TunnelBridge Bridge(RemoteSession s) { return s.Bridge ?? (s.Bridge = new TunnelBridge(s)); }
 
         /// <summary>
@@ -488,7 +488,7 @@ namespace BelbeRa
         /// </summary>
         static string Listen(RemoteSession s, string channel, bool on)
         {
-            try { (s.Audio ?? (s.Audio = new SessionAudio(s))).Capture(channel, on); }
+            try { Audio(s).Capture(channel, on); }
             catch (Exception ex) { return ex.GetBaseException().Message; }
             if (channel == "voice") s.VoiceEnabled = on;
             return "";
