@@ -5,14 +5,12 @@
 
 int SHGetKnownFolderPath(const void *id, unsigned flags, void *token, unsigned short **path)
 {
-    const char *home = getenv("HOME");
+    const char *home = getenv("HOME"), *tail = "/Downloads";
     if (!home) return 1;
-    size_t length = strlen(home) + strlen("/Downloads");
+    size_t head = strlen(home), length = head + strlen(tail);
     unsigned short *text = malloc((length + 1) * 2);
-    char *narrow = malloc(length + 1);
-    strcpy(narrow, home); strcat(narrow, "/Downloads");
-    for (size_t i = 0; i <= length; i++) text[i] = (unsigned char)narrow[i];
-    free(narrow);
+    for (size_t i = 0; i < length; i++) text[i] = (unsigned char)(i < head ? home[i] : tail[i - head]);
+    text[length] = 0;
     *path = text;
     return 0;
 }
