@@ -440,6 +440,8 @@ namespace BelbeRa
         /// <summary>
         /// CaptureBounds scaled down to Width (never up), the cursor drawn in when asked, as JPEG.
         /// </summary>
+        static readonly ImageCodecInfo jpeg = ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
+
         static byte[] Grab(RemoteSession s)
         {
             var bounds = s.CaptureBounds;
@@ -456,7 +458,7 @@ namespace BelbeRa
                 using (var parameters = new EncoderParameters(1))
                 {
                     parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)s.Quality);
-                    scaled.Save(output, ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid), parameters);
+                    scaled.Save(output, jpeg, parameters);
                     return output.ToArray();
                 }
             }
