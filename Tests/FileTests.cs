@@ -54,6 +54,23 @@ public class FileTests
     }
 
     [Fact]
+    public void SendFailedWhileTheRelayIsDownIsCancelledAtTheReceiver()
+    {
+        using (Peer technician = new Peer(), customer = new Peer())
+        {
+            Peer.Pair(technician, customer);
+            string path = Made("kopan-" + Guid.NewGuid().ToString("N") + ".bin", 24 << 20);
+            var sending = technician.Engine.SendFile(path);
+            customer.Wait("transfer", m => Json.S(m, "text").StartsWith("Alınıyor"));
+            relay.Stop();
+            Assert.Throws<AggregateException>(() => sending.Wait());
+            relay.Start();
+            customer.Wait("transfer", m => Json.S(m, "text") == "Dosya aktarımı iptal edildi.");
+            Assert.Empty(Directory.GetFiles(FileTransfer.DownloadFolder(), "*_" + Path.GetFileName(path) + "*"));
+        }
+    }
+
+    [Fact]
     public void RecordingRefusedByTheCustomerIsFalse()
     {
         using (Peer technician = new Peer(), customer = new Peer())
@@ -62,7 +79,9 @@ public class FileTests
             customer.Answer = false;
             Assert.False(technician.Engine.RequestRecording().Result);
             customer.Answer = true;
-            Assert.True(technician.Engine.RequestRecording().Result);
+            var first = technician.Engine.RequestRecording();
+            Assert.Throws<AggregateException>(() => technician.Engine.RequestRecording().Wait());
+            Assert.True(first.Result);
         }
     }
 

@@ -30,7 +30,7 @@ public class AccessSetupForm : Form {
   Controls.Add(save);Controls.Add(cancel);CancelButton=cancel;
   // The revoke button exists only while combinedAccess is set in the config. It closes with Abort,
   // which the FormClosing handler leaves untouched.
-  if(Json.B(config.Values,"combinedAccess")){Button revoke=new Button{Text="Kalıcı erişimi kapat",Location=new Point(140,417),Size=new Size(185,36)};revoke.Click+=delegate{AccessPolicy.Revoke(config);if(AccessChanged!=null)AccessChanged();DialogResult=DialogResult.Abort;Close();};Controls.Add(revoke);error.Text="Kalıcı erişim açık. İzin ver ve hazırla mevcut otomatik anahtarı korur; elle ayarlanan eski parolayı değiştirir.";}
+  if(Json.B(config.Values,"combinedAccess")){Button revoke=new Button{Text="Kalıcı erişimi kapat",Location=new Point(140,417),Size=new Size(185,36)};revoke.Click+=delegate{try{AccessPolicy.Revoke(config);if(AccessChanged!=null)AccessChanged();DialogResult=DialogResult.Abort;Close();}catch(Exception ex){error.ForeColor=Color.Firebrick;error.Text=ex.Message;}};Controls.Add(revoke);error.Text="Kalıcı erişim açık. İzin ver ve hazırla mevcut otomatik anahtarı korur; elle ayarlanan eski parolayı değiştirir.";}
   // Once access is applied, any close counts as OK, including Kapat, Escape or the title-bar X.
   // Only the revoke path keeps Abort, so the caller can tell a revoke from an apply.
   FormClosing+=delegate{if(Applied&&DialogResult!=DialogResult.Abort)DialogResult=DialogResult.OK;};

@@ -217,7 +217,7 @@ namespace BelbeRa
             {
                 // The window is set to Normal before the screen bounds are applied, because a
                 // maximized window would not take the new Bounds.
-                oldBorder = FormBorderStyle; oldBounds = Bounds; oldState = WindowState; FormBorderStyle = FormBorderStyle.None; WindowState = FormWindowState.Normal; Bounds = Screen.FromControl(this).Bounds; full = true;
+                oldBorder = FormBorderStyle; oldBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds; oldState = WindowState; FormBorderStyle = FormBorderStyle.None; WindowState = FormWindowState.Normal; Bounds = Screen.FromControl(this).Bounds; full = true;
             }
             else
             {

@@ -265,8 +265,10 @@ namespace BelbeRa
             }
             catch (Exception)
             {
-                // Reply never throws, so the original exception is the one rethrown.
-                await Reply(Json.Map("kind", "file-cancel", "id", id)).ConfigureAwait(false);
+                // The cancel is retried like any packet, not awaited, so one sent while the
+                // connection is down still reaches the receiver and the original exception is the
+                // one rethrown.
+                _ = SendReliable(id + "/cancel", Json.Map("kind", "file-cancel", "id", id));
                 throw;
             }
             finally

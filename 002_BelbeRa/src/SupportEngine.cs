@@ -513,6 +513,8 @@ namespace BelbeRa
         public async Task<bool> RequestRecording()
         {
             var s = Current();
+            // A second request while the first waits would leave the first unanswered.
+            if (s.RecordPermission != null && !s.RecordPermission.Task.IsCompleted) throw new InvalidOperationException("Kayıt izni zaten bekleniyor.");
             var permission = s.RecordPermission = new TaskCompletionSource<bool>();
             await s.Send(Json.Map("kind", "record-request")).ConfigureAwait(false);
             return await permission.Task.ConfigureAwait(false);
