@@ -17,6 +17,8 @@ namespace BelbeRa
         public static string Relay = Environment.GetEnvironmentVariable("BELBERA_RELAY") ?? "wss://relay.valvitor.example/ws";
         readonly ClientWebSocket socket = new ClientWebSocket();
         readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);
+        // The socket takes one receive at a time, so every message is read through this one buffer.
+        readonly byte[] buffer = new byte[65536];
         public bool IsOpen { get { return socket.State == WebSocketState.Open; } }
 
         public static async Task<Wire> Open(string id)
@@ -46,7 +48,6 @@ namespace BelbeRa
         /// </summary>
         public async Task<Dictionary<string, object>> Receive()
         {
-            var buffer = new byte[65536];
             using (var text = new MemoryStream())
             {
                 while (true)
