@@ -8,5 +8,4 @@ export BELBERA_RELAY=${BELBERA_RELAY:-ws://127.0.0.1:8765} BELBERA_TOOLS=${BELBE
 if [ "$1" = BelbeRa ] && ! (exec 3<>/dev/tcp/127.0.0.1/8765) 2>/dev/null; then node "$here/stubs/relay/relay.js" & sleep 1; fi
 if [ "$1" = BelbeRa ] && ! (exec 3<>/dev/tcp/127.0.0.1/3240) 2>/dev/null; then "$here/stubs/tools/usbipd" server & fi
 program=$1; shift
-[ "$program" = BelbeRa ] && folder=002_BelbeRa || folder=001_BelbeRa
-exec mono "$here/$folder/bin/Debug/net48/$program.exe" "$@"
+exec mono "$here/$program/bin/Debug/net48/$program.exe" "$@"

@@ -5,7 +5,7 @@ set -e
 here=$(cd "$(dirname "$0")" && pwd); cd "$here"
 for name in user32 shell32; do gcc -shared -fPIC -O2 -o stubs/win32/lib$name.so stubs/win32/$name.c -lX11 -lXtst; done
 (cd stubs/relay && npm install --silent --no-audit --no-fund)
-dotnet build 001_BelbeRa -v q -nologo
+dotnet build BelbeRaErisim -v q -nologo
 dotnet build Tests -v q -nologo
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 export LD_LIBRARY_PATH="$here/stubs/win32" PATH="$here/stubs/win32:$PATH" BELBERA_TOOLS="$here/stubs/tools"
