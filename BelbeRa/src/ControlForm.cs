@@ -36,22 +36,22 @@ namespace BelbeRa
             home = owner; Text = "Uzak ekran — Valvitor Uzaktan Destek"; Icon = Ui.AppIcon(); Font = new Font("Segoe UI", 9f); Size = new Size(1120, 760); MinimumSize = new Size(640, 440);
             StartPosition = FormStartPosition.CenterScreen; WindowState = FormWindowState.Maximized; KeyPreview = true;
             var tools = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Padding = new Padding(6), ImageScalingSize = new Size(20, 20) };
-            var act = new ToolStripDropDownButton("İşlemler");
+            var actions = new ToolStripDropDownButton("İşlemler");
             foreach (var item in new[] { new[] { "Görev Yöneticisi’ni aç", "taskmanager" }, new[] { "Karşı bilgisayarı yeniden başlat", "restart" }, new[] { "Kontrol yönünü değiştir", "swap" }, new[] { "Karşı bilgisayarı kilitle", "lock" } })
             {
                 // Copied into locals so each menu lambda captures its own action instead of the
                 // shared loop item.
                 string text = item[0], action = item[1];
-                act.DropDownItems.Add(text, null, (s, e) => Ui.Run(() => home.Engine.PerformAction(action), home.ShowError));
+                actions.DropDownItems.Add(text, null, (s, e) => Ui.Run(() => home.Engine.PerformAction(action), home.ShowError));
             }
-            tools.Items.Add(act);
+            tools.Items.Add(actions);
             var view = new ToolStripDropDownButton("Seçenekler");
             view.DropDownItems.Add(monitors);
             view.DropDownItems.Add("Tam ekran", null, (s, e) => FullScreen());
             view.DropDownItems.Add("Ekrana sığdır", null, (s, e) => { canvas.Mode = "fit"; canvas.Invalidate(); });
             view.DropDownItems.Add("Esnet", null, (s, e) => { canvas.Mode = "stretch"; canvas.Invalidate(); });
             view.DropDownItems.Add("Özgün boyut", null, (s, e) => { canvas.Mode = "original"; canvas.Invalidate(); });
-            var only = new ToolStripMenuItem("Yalnızca izle") { CheckOnClick = true }; only.CheckedChanged += (s, e) => canvas.ViewOnly = only.Checked; view.DropDownItems.Add(only);
+            var viewOnly = new ToolStripMenuItem("Yalnızca izle") { CheckOnClick = true }; viewOnly.CheckedChanged += (s, e) => canvas.ViewOnly = viewOnly.Checked; view.DropDownItems.Add(viewOnly);
             tools.Items.Add(view);
             var quality = new ToolStripMenuItem("Kalite");
             foreach (var item in new[] { new[] { "Net görüntü", "clear" }, new[] { "Dengeli", "balanced" }, new[] { "Düşük bant genişliği", "slow" }, new[] { "Video akışı (daha düşük netlik)", "video" } })
@@ -88,7 +88,7 @@ namespace BelbeRa
             split.Size = new Size(1000, 600); split.SplitterDistance = 740; split.Dock = DockStyle.Fill; split.FixedPanel = FixedPanel.Panel2; split.Panel2MinSize = 220; split.Panel2Collapsed = true;
             // Input errors go to the status bar, not an error box, because input events fire too
             // often for a dialog per failure.
-            split.Panel1.Controls.Add(canvas); canvas.Dock = DockStyle.Fill; canvas.Input = value => Ui.Run(() => home.Engine.SendInput(value), text => TransferStatus(text));
+            split.Panel1.Controls.Add(canvas); canvas.Dock = DockStyle.Fill; canvas.Input = message => Ui.Run(() => home.Engine.SendInput(message), TransferStatus);
             chat.ReadOnly = true; chat.Dock = DockStyle.Fill;
             var input = new TextBox { Dock = DockStyle.Fill };
             var send = Ui.Button("Gönder"); send.Dock = DockStyle.Right; send.Width = 78;
@@ -126,7 +126,7 @@ namespace BelbeRa
         /// Decodes one incoming frame; any decode failure or oversize image is shown in the status
         /// bar instead of thrown, so a bad frame never closes the session.
         /// </summary>
-        public void SetFrame(byte[] bytes, long id, int epoch)
+        public void SetFrame(byte[] bytes, long seq, int epoch)
         {
             try
             {
@@ -170,12 +170,12 @@ namespace BelbeRa
         /// Passing false after true marks a finished reconnect. Audio checks are then cleared, and
         /// an active recording is announced again to the peer.
         /// </summary>
-        public void SetReconnectState(bool value)
+        public void SetReconnectState(bool reconnecting)
         {
             bool previous = canvas.Reconnecting;
-            canvas.Reconnecting = value;
-            if (value && usb.Visible) usb.Text = "USB bağlantısı kesildi. Oturum yenilendiğinde USB bağla ile yeniden kurun.";
-            if (previous && !value)
+            canvas.Reconnecting = reconnecting;
+            if (reconnecting && usb.Visible) usb.Text = "USB bağlantısı kesildi. Oturum yenilendiğinde USB bağla ile yeniden kurun.";
+            if (previous && !reconnecting)
             {
                 // Audio menu checks are cleared so they don't show channels as on after the
                 // reconnect. SetAudioState turns them on again when the engine reports it.

@@ -50,7 +50,7 @@ namespace BelbeRa
         readonly SemaphoreSlim sendGate = new SemaphoreSlim(1, 1);
         readonly SemaphoreSlim receiveGate = new SemaphoreSlim(1, 1);
 
-        public FileTransfer(RemoteSession value, Action<string> notify) { session = value; progress = notify; }
+        public FileTransfer(RemoteSession session, Action<string> progress) { this.session = session; this.progress = progress; }
 
         /// <summary>
         /// While the session is null, SendReliable keeps retrying until Bind supplies a new session
@@ -90,9 +90,9 @@ namespace BelbeRa
         {
             if (key.EndsWith("/ready")) return 0;
             if (key.EndsWith("/done")) return long.MaxValue;
-            long value;
-            if (!long.TryParse(key.Substring(key.LastIndexOf('/') + 1), out value)) return 1;
-            return value;
+            long seq;
+            if (!long.TryParse(key.Substring(key.LastIndexOf('/') + 1), out seq)) return 1;
+            return seq;
         }
 
         async Task SendOn(RemoteSession current, Dictionary<string, object> message)
@@ -175,9 +175,9 @@ namespace BelbeRa
             // wait for acks the receiver will never resend.
             foreach (string key in waiting.Keys.Where(k => k.StartsWith(id + "/")).ToArray())
             {
-                long value;
-                if (long.TryParse(key.Substring(id.Length + 1), out value) && value <= seq)
-                    Complete(key, Json.Map("seq", value));
+                long acknowledged;
+                if (long.TryParse(key.Substring(id.Length + 1), out acknowledged) && acknowledged <= seq)
+                    Complete(key, Json.Map("seq", acknowledged));
             }
         }
 
@@ -257,9 +257,9 @@ namespace BelbeRa
                 }
                 await Task.WhenAll(sent).ConfigureAwait(false);
                 hash.TransformFinalBlock(new byte[0], 0, 0);
-                var done2 = Expect(id + "/done");
+                var finished = Expect(id + "/done");
                 await SendReliable(id + "/done", Json.Map("kind", "file-end", "id", id, "sha256", Crypto.Hex(hash.Hash))).ConfigureAwait(false);
-                await Wait(done2).ConfigureAwait(false);
+                await Wait(finished).ConfigureAwait(false);
             }
             progress("Gönderildi: " + name + " · SHA-256 doğrulandı.");
             }

@@ -15,9 +15,9 @@ namespace BelbeRa
         readonly ListBox devices = new ListBox { Dock = DockStyle.Fill };
         readonly TextBox messages = new TextBox { Dock = DockStyle.Bottom, Height = 110, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
 
-        public PhoneForm(SupportEngine value)
+        public PhoneForm(SupportEngine engine)
         {
-            engine = value; Text = "Telefon — Valvitor Uzaktan Destek"; Icon = Ui.AppIcon(); Font = new Font("Segoe UI", 9f); ClientSize = new Size(480, 330);
+            this.engine = engine; Text = "Telefon — Valvitor Uzaktan Destek"; Icon = Ui.AppIcon(); Font = new Font("Segoe UI", 9f); ClientSize = new Size(480, 330);
             Controls.Add(devices); Controls.Add(messages); Controls.Add(state);
             Action<string, Dictionary<string, object>> changed = (kind, m) => { if (kind == "usb-status" || kind == "usb-offer") Ui.Post(this, () => Show(kind, m)); };
             engine.Changed += changed;

@@ -52,12 +52,12 @@ namespace BelbeRa
         public bool PermanentAuthenticated;
         public bool SessionApproved;
 
-        public RemoteSession(string role, Wire wire, SessionCipher value)
+        public RemoteSession(string role, Wire wire, SessionCipher cipher)
         {
-            Role = role; Wire = wire; cipher = value;
+            Role = role; Wire = wire; this.cipher = cipher;
         }
 
-        public async Task Send(Dictionary<string, object> value)
+        public async Task Send(Dictionary<string, object> message)
         {
             // The gate lets only one message be sealed and written at a time. A sender still
             // waiting here gets an OperationCanceledException once Cancel fires.
@@ -67,7 +67,7 @@ namespace BelbeRa
                 // Closed is checked after taking the gate, so nothing is sealed with a cipher that
                 // Dispose has released.
                 if (Closed) throw new OperationCanceledException();
-                await Wire.Send(Json.Map("type", "data", "packet", cipher.Seal(value))).ConfigureAwait(false);
+                await Wire.Send(Json.Map("type", "data", "packet", cipher.Seal(message))).ConfigureAwait(false);
             }
             finally { gate.Release(); }
         }

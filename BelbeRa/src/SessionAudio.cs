@@ -16,7 +16,7 @@ namespace BelbeRa
         readonly Dictionary<string, BufferedWaveProvider> buffers = new Dictionary<string, BufferedWaveProvider>();
         readonly Dictionary<string, WaveOutEvent> outputs = new Dictionary<string, WaveOutEvent>();
 
-        public SessionAudio(RemoteSession value) { session = value; }
+        public SessionAudio(RemoteSession session) { this.session = session; }
 
         public void Capture(string channel, bool on)
         {

@@ -142,24 +142,24 @@ namespace BelbeRa
     /// </summary>
     public sealed class UsagePulse : IDisposable
     {
-        private readonly Func<bool> session;
+        private readonly Func<bool> inSession;
         private readonly Timer timer;
         private int running;
         private volatile bool disposed;
         public volatile bool Enabled;
         private readonly string id = Guid.NewGuid().ToString("N");
 
-        public UsagePulse(Func<bool> active, bool enabled)
+        public UsagePulse(Func<bool> inSession, bool enabled)
         {
-            session = active;
+            this.inSession = inSession;
             Enabled = enabled;
             // The first ping goes out after 15 s, then one every 45 s.
             timer = new Timer(Tick, null, 15000, 45000);
         }
 
-        public static string Payload(string token, bool active)
+        public static string Payload(string id, bool active)
         {
-            return Json.Encode(Json.Map(new object[] { "event", "presence", "kind", "app", "id", token, "inSession", active }));
+            return Json.Encode(Json.Map(new object[] { "event", "presence", "kind", "app", "id", id, "inSession", active }));
         }
 
         private async void Tick(object state)
@@ -168,7 +168,7 @@ namespace BelbeRa
             if (disposed || !Enabled || Interlocked.Exchange(ref running, 1) != 0) return;
             try
             {
-                var body = Payload(id, session());
+                var body = Payload(id, inSession());
                 await Task.Run(async () =>
                 {
                     var request = (HttpWebRequest)WebRequest.Create("https://www.metrics-host.example/api/support-metrics");

@@ -22,7 +22,7 @@ namespace BelbeRa
 
         sealed class Channel { public TcpClient Client; public NetworkStream Stream; public readonly TransferWindow Window = new TransferWindow(8); }
 
-        public TunnelBridge(RemoteSession value) { session = value; }
+        public TunnelBridge(RemoteSession session) { this.session = session; }
 
         public void Allow(string target) { allowed[target] = true; }
 
