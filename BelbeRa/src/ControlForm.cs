@@ -77,7 +77,7 @@ namespace BelbeRa
             recordMenu.DropDownItems.Add("Kaydı başlat", null, (s, e) => Ui.Run(BeginRecording, home.ShowError));
             recordMenu.DropDownItems.Add("Kaydı durdur", null, (s, e) => StopRecording());
             saveMenu.DropDownItems.Add(recordMenu);
-            saveMenu.DropDownItems.Add("Kayıt klasörünü aç", null, (s, e) => { string folder = CaptureFolder(); Process.Start("explorer.exe", folder); });
+            saveMenu.DropDownItems.Add("Kayıt klasörünü aç", null, (s, e) => Process.Start("explorer.exe", CaptureFolder()));
             tools.Items.Add(saveMenu);
             tools.Items.Add("Sohbet (F1)", null, (s, e) => ToggleChat());
             tools.Items.Add("Dosya gönder", null, (s, e) => home.ChooseFile(this));
@@ -278,7 +278,7 @@ namespace BelbeRa
             AviRecording active = recording; recording = null;
             try { active.Dispose(); TransferStatus("Video kaydı kaydedildi."); }
             catch (Exception exception) { TransferStatus("Kayıt tamamlanamadı: " + exception.Message); }
-            Ui.Run(() => home.Engine.RecordingStatus(false), text => TransferStatus(text));
+            Ui.Run(() => home.Engine.RecordingStatus(false), TransferStatus);
         }
         private string CaptureFolder()
         {

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
@@ -43,10 +45,10 @@ namespace BelbeRa
             return Path.Combine(root, "BelbeRa");
         }
         readonly CancellationTokenSource lifetime = new CancellationTokenSource();
-        readonly System.Collections.Concurrent.ConcurrentDictionary<string, TaskCompletionSource<Dictionary<string, object>>> waiting = new System.Collections.Concurrent.ConcurrentDictionary<string, TaskCompletionSource<Dictionary<string, object>>>();
-        readonly System.Collections.Concurrent.ConcurrentDictionary<string, Dictionary<string, object>> packets = new System.Collections.Concurrent.ConcurrentDictionary<string, Dictionary<string, object>>();
-        readonly System.Collections.Concurrent.ConcurrentDictionary<string, Incoming> incoming = new System.Collections.Concurrent.ConcurrentDictionary<string, Incoming>();
-        readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> completed = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
+        readonly ConcurrentDictionary<string, TaskCompletionSource<Dictionary<string, object>>> waiting = new ConcurrentDictionary<string, TaskCompletionSource<Dictionary<string, object>>>();
+        readonly ConcurrentDictionary<string, Dictionary<string, object>> packets = new ConcurrentDictionary<string, Dictionary<string, object>>();
+        readonly ConcurrentDictionary<string, Incoming> incoming = new ConcurrentDictionary<string, Incoming>();
+        readonly ConcurrentDictionary<string, bool> completed = new ConcurrentDictionary<string, bool>();
         readonly SemaphoreSlim sendGate = new SemaphoreSlim(1, 1);
         readonly SemaphoreSlim receiveGate = new SemaphoreSlim(1, 1);
 
@@ -120,7 +122,7 @@ namespace BelbeRa
                     try { await current.Send(message).ConfigureAwait(false); return; }
                     catch (OperationCanceledException) { if (closed) throw; }
                     catch (IOException) { }
-                    catch (System.Net.WebSockets.WebSocketException) { }
+                    catch (WebSocketException) { }
                 }
                 if (DateTime.UtcNow > until) throw new IOException("Dosya aktarımı için bağlantı yeniden kurulamadı.");
                 await Task.Delay(150, lifetime.Token).ConfigureAwait(false);
@@ -135,7 +137,7 @@ namespace BelbeRa
             try { await current.Send(m).ConfigureAwait(false); }
             catch (OperationCanceledException) { }
             catch (IOException) { }
-            catch (System.Net.WebSockets.WebSocketException) { }
+            catch (WebSocketException) { }
         }
 
         Task<Dictionary<string, object>> Expect(string key)
@@ -202,9 +204,7 @@ namespace BelbeRa
         public async Task SendFile(string path)
         {
             await sendGate.WaitAsync(lifetime.Token).ConfigureAwait(false);
-            string id;
-            Guid token = Guid.NewGuid();
-            id = token.ToString("N");
+            string id = Guid.NewGuid().ToString("N");
             try
             {
             var info = new FileInfo(path);
@@ -227,16 +227,15 @@ namespace BelbeRa
                 while ((read = await file.ReadAsync(buffer, 0, buffer.Length, lifetime.Token).ConfigureAwait(false)) > 0)
                 {
                     hash.TransformBlock(buffer, 0, read, null, 0);
-                    long value = ++sequence;
-                    var acknowledgement = Wait(Expect(id + "/" + value));
-                    sent.Add(acknowledgement);
+                    sequence++;
+                    sent.Add(Wait(Expect(id + "/" + sequence)));
                     // A fresh copy is needed because the buffer is reused on the next read while
                     // the packet stays in "packets" for possible replay.
                     var data = new byte[read];
                     Buffer.BlockCopy(buffer, 0, data, 0, read);
-                    await SendReliable(id + "/" + value, BinaryAllowed()
-                        ? Json.Map("kind", "file-chunk", "id", id, "seq", value, "rawData", data, "compress", CompressionAllowed())
-                        : Json.Map("kind", "file-chunk", "id", id, "seq", value, "data", Crypto.B64(data))).ConfigureAwait(false);
+                    await SendReliable(id + "/" + sequence, BinaryAllowed()
+                        ? Json.Map("kind", "file-chunk", "id", id, "seq", sequence, "rawData", data, "compress", CompressionAllowed())
+                        : Json.Map("kind", "file-chunk", "id", id, "seq", sequence, "data", Crypto.B64(data))).ConfigureAwait(false);
                     sourceBytes += read;
                     // At most 8 chunks are unacknowledged at once, which stays well within the
                     // receiver's limit of 16 ahead.
@@ -370,7 +369,7 @@ namespace BelbeRa
                     // KB.
                     if (encoded.Length > 256 << 10) throw new InvalidDataException("Dosya parçası çok büyük.");
                     object raw;
-                    byte[] data = m.TryGetValue("rawData", out raw) ? raw as byte[] : System.Convert.FromBase64String(encoded);
+                    byte[] data = m.TryGetValue("rawData", out raw) ? raw as byte[] : Convert.FromBase64String(encoded);
                     if (data == null) throw new InvalidDataException("Dosya verisi geçersiz.");
                     if (data.Length > Chunk) throw new InvalidDataException("Dosya parçası sınırı aşıldı.");
                     file.Pending[seq] = data;
@@ -407,9 +406,9 @@ namespace BelbeRa
                     if (completed.Count >= 128) completed.Clear();
                     completed[id] = true;
                     await Reply(Json.Map("kind", "file-done", "id", id)).ConfigureAwait(false);
-                    progress.Invoke("Alındı: " + Path.GetFileName(file.Target) + " · SHA-256 doğrulandı.");
+                    progress("Alındı: " + Path.GetFileName(file.Target) + " · SHA-256 doğrulandı.");
                 }
-                else if (kind == "file-cancel") { RemoveIncoming(id); file.Dispose(); progress.Invoke("Dosya aktarımı iptal edildi."); }
+                else if (kind == "file-cancel") { RemoveIncoming(id); file.Dispose(); progress("Dosya aktarımı iptal edildi."); }
             }
             catch (OperationCanceledException) { if (!closed) throw; }
             catch (Exception ex)
@@ -418,7 +417,7 @@ namespace BelbeRa
                 // On any failure the partial file is deleted and the sender is told through
                 // file-error, which fails all of its waiters.
                 if (incoming.TryGetValue(id, out file)) { RemoveIncoming(id); file.Dispose(); }
-                progress.Invoke("Dosya aktarımı: " + ex.GetBaseException().Message);
+                progress("Dosya aktarımı: " + ex.GetBaseException().Message);
                 await Reply(Json.Map("kind", "file-error", "id", id, "error", ex.GetBaseException().Message)).ConfigureAwait(false);
             }
         }

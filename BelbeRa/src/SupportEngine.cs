@@ -457,7 +457,7 @@ namespace BelbeRa
                 using (var output = new MemoryStream())
                 using (var parameters = new EncoderParameters(1))
                 {
-                    parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)s.Quality);
+                    parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, s.Quality);
                     scaled.Save(output, jpeg, parameters);
                     return output.ToArray();
                 }

@@ -62,15 +62,15 @@ namespace BelbeRa
                     // it was sent 45 s ago, the wait lasts at most 15 s more.
                     var age = (DateTime.UtcNow - pending.First().Value).TotalMilliseconds;
                     changed = pulse.Task;
-                    remaining = (int)Math.Max(0.0, 60000.0 - age);
+                    remaining = (int)Math.Max(0, 60000 - age);
                 }
                 if (remaining <= 0) throw new IOException("USB/ADB tünelinde parça onayı zaman aşımına uğradı.");
                 // The linked source lets the delay be cancelled once either task finishes, so no
                 // timer is left running after each pass.
-                using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(new[] { token }))
+                using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(token))
                 {
                     var delay = Task.Delay(remaining, timeout.Token);
-                    var finished = await Task.WhenAny(new[] { changed, delay }).ConfigureAwait(false);
+                    var finished = await Task.WhenAny(changed, delay).ConfigureAwait(false);
                     timeout.Cancel();
                     token.ThrowIfCancellationRequested();
                     // A completed pulse only means the window changed, so the loop checks the
@@ -90,8 +90,7 @@ namespace BelbeRa
             {
                 if (closed) throw new OperationCanceledException();
                 if (pending.Count >= capacity) throw new InvalidOperationException("USB/ADB gönderim penceresi dolu.");
-                var n = sent + 1L;
-                sent = n;
+                var n = ++sent;
                 pending.Add(n, DateTime.UtcNow);
                 return n;
             }
@@ -105,7 +104,7 @@ namespace BelbeRa
                 // Acknowledgements are cumulative, so duplicate or older ids are ignored without
                 // error.
                 if (closed || id <= acknowledged) return;
-                if (id > sent || id <= 0L) throw new InvalidDataException("USB/ADB parça onayı geçersiz.");
+                if (id > sent || id <= 0) throw new InvalidDataException("USB/ADB parça onayı geçersiz.");
                 acknowledged = id;
                 // Acknowledging 5 removes every pending id from 1 through 5.
                 foreach (var key in pending.Keys.TakeWhile(n => n <= id).ToArray()) pending.Remove(key);
@@ -159,7 +158,7 @@ namespace BelbeRa
 
         public static string Payload(string id, bool active)
         {
-            return Json.Encode(Json.Map(new object[] { "event", "presence", "kind", "app", "id", id, "inSession", active }));
+            return Json.Encode(Json.Map("event", "presence", "kind", "app", "id", id, "inSession", active));
         }
 
         private async void Tick(object state)
@@ -188,7 +187,7 @@ namespace BelbeRa
                         {
                             await output.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
                         }
-                        using ((HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+                        using (await request.GetResponseAsync().ConfigureAwait(false))
                         {
                         }
                     }

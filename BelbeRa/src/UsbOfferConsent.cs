@@ -22,7 +22,7 @@ namespace BelbeRa
             Bus = bus;
             Name = name;
             // The consent lasts 10 minutes from the supplied time.
-            expires = now.AddMinutes(10.0);
+            expires = now.AddMinutes(10);
         }
 
         public bool Publish(string session, DateTime now)
