@@ -155,8 +155,8 @@ namespace BelbeRa
 
         async Task Hello(Wire current, Dictionary<string, object> m)
         {
-            var o = offer; offer = null;
-            var cipher = new SessionCipher(Json.S(o, "secret"), Json.S(o, "nonce"), Json.S(o, "own"));
+            var offered = offer; offer = null;
+            var cipher = new SessionCipher(Json.S(offered, "secret"), Json.S(offered, "nonce"), Json.S(offered, "own"));
             try { if (Json.S(cipher.Open(m), "kind") != "hello") throw new InvalidDataException(); }
             catch
             {
@@ -165,14 +165,14 @@ namespace BelbeRa
                 await current.Send(Json.Map("type", "denied", "error", "Şifre yanlış.")).ConfigureAwait(false);
                 return;
             }
-            string from = Json.S(o, "from"), mode = Json.S(o, "auth");
-            if (mode != "permanent" && !Json.B(o, "again") && !await Task.Run(() => Ask(from + " numaralı teknisyen bu bilgisayara bağlanmak istiyor. İzin veriyor musunuz?")).ConfigureAwait(false))
+            string from = Json.S(offered, "from"), mode = Json.S(offered, "auth");
+            if (mode != "permanent" && !Json.B(offered, "again") && !await Task.Run(() => Ask(from + " numaralı teknisyen bu bilgisayara bağlanmak istiyor. İzin veriyor musunuz?")).ConfigureAwait(false))
             {
                 cipher.Dispose();
                 await current.Send(Json.Map("type", "denied", "error", "Karşı taraf bağlantıyı reddetti.")).ConfigureAwait(false);
                 return;
             }
-            peer = from; secret = Json.S(o, "secret"); auth = mode; technicianNonce = Json.S(o, "nonce"); customerNonce = Json.S(o, "own");
+            peer = from; secret = Json.S(offered, "secret"); auth = mode; technicianNonce = Json.S(offered, "nonce"); customerNonce = Json.S(offered, "own");
             Establish(new RemoteSession("customer", current, cipher));
         }
 
@@ -369,12 +369,12 @@ namespace BelbeRa
 
         async Task Lend(RemoteSession s, string consent)
         {
-            var offer = phoneOffer;
-            if (offer == null || !offer.Allows(consent, technicianNonce + customerNonce, DateTime.UtcNow)) throw new UnauthorizedAccessException("Telefon izni bu oturum için geçerli değil veya süresi doldu.");
-            if (s.UsbLease == null) s.UsbLease = await Task.Run(() => UsbTools.Lease(offer.Bus, s.ToolsFolder)).ConfigureAwait(false);
-            s.UsbBusId = offer.Bus;
+            var published = phoneOffer;
+            if (published == null || !published.Allows(consent, technicianNonce + customerNonce, DateTime.UtcNow)) throw new UnauthorizedAccessException("Telefon izni bu oturum için geçerli değil veya süresi doldu.");
+            if (s.UsbLease == null) s.UsbLease = await Task.Run(() => UsbTools.Lease(published.Bus, s.ToolsFolder)).ConfigureAwait(false);
+            s.UsbBusId = published.Bus;
             Bridge(s).Allow("usbip");
-            await s.Send(Json.Map("kind", "usb-ready", "bus", offer.Bus, "name", offer.Name)).ConfigureAwait(false);
+            await s.Send(Json.Map("kind", "usb-ready", "bus", published.Bus, "name", published.Name)).ConfigureAwait(false);
         }
 
         async Task Attach(RemoteSession s, string bus, string name)
