@@ -14,13 +14,9 @@ namespace BelbeRa
     public sealed class FileTransfer : IDisposable
     {
         /// <summary>
-        /// 128 KB, which is 131072 bytes. This is both the read size and the largest chunk the
-        /// receiver accepts.
+        /// Both the read size and the largest chunk the receiver accepts.
         /// </summary>
         const int Chunk = 128 << 10;
-        /// <summary>
-        /// 1 GB, which is 1073741824 bytes.
-        /// </summary>
         const long Limit = 1 << 30;
         volatile RemoteSession session;
         readonly Action<string> progress;
