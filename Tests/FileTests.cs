@@ -78,9 +78,12 @@ public class FileTests
             Peer.Pair(technician, customer);
             customer.Answer = false;
             Assert.False(technician.Engine.RequestRecording().Result);
-            customer.Answer = true;
+            // The customer answers only once the second request was refused, so the first is still pending then.
+            var answer = new ManualResetEventSlim();
+            customer.Engine.Ask = question => answer.Wait(30000);
             var first = technician.Engine.RequestRecording();
             Assert.Throws<AggregateException>(() => technician.Engine.RequestRecording().Wait());
+            answer.Set();
             Assert.True(first.Result);
         }
     }
